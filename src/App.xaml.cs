@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace BrilaVel;
+
+public partial class App : Application
+{
+}
