@@ -1,10 +1,11 @@
 /*
  * The chat window: settings for direct mode, the mode, the conversation, and the prompt box. Sends
- * a prompt with the conversation so far through one AiClient. Errors and cancellation go to the
- * status line.
+ * a prompt with the conversation so far through one AiClient, or turns the copied text into an
+ * answer and writes it back with ClipboardResult. Errors and cancellation go to the status line.
  */
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Interop;
 using System.Windows.Media;
 
 namespace BrilaVel;
@@ -37,6 +38,17 @@ public partial class MainWindow : Window
         StatusText.Text = "";
     });
 
+    private async void OnConvertClipboard(object sender, RoutedEventArgs e) => await RunAsync(async token =>
+    {
+        // The sequence is taken before the text, so a copy made after it blocks the write.
+        var sequence = ClipboardResult.GetClipboardSequenceNumber();
+        var text = Clipboard.GetText();
+        var answer = await _client.SendPromptAsync(text, KeyBox.Password, ModelBox.Text, Mode, token);
+        StatusText.Text = await ClipboardResult.TryWriteAsync(new WindowInteropHelper(this).Handle, sequence, answer, token)
+            ? "Odpowiedź jest w schowku."
+            : "Nie zapisano odpowiedzi: schowek się zmienił lub był zajęty.";
+    });
+
     private void OnCancel(object sender, RoutedEventArgs e) => _running?.Cancel();
 
     /// <summary>
@@ -45,7 +57,7 @@ public partial class MainWindow : Window
     private async Task RunAsync(Func<CancellationToken, Task> request)
     {
         using var running = _running = new CancellationTokenSource();
-        SendButton.IsEnabled = false;
+        SendButton.IsEnabled = ClipboardButton.IsEnabled = false;
         CancelButton.IsEnabled = true;
         StatusText.Text = "Czekam na odpowiedź…";
         try { await request(running.Token); }
@@ -54,7 +66,7 @@ public partial class MainWindow : Window
         finally
         {
             _running = null;
-            SendButton.IsEnabled = true;
+            SendButton.IsEnabled = ClipboardButton.IsEnabled = true;
             CancelButton.IsEnabled = false;
         }
     }
