@@ -7,24 +7,16 @@
 #include <stdint.h>
 #include <stdlib.h>
 
-typedef struct { size_t size; char data[]; } block;
-
 static int open_now;
 static uint32_t sequence = 1;
 static uint32_t format_now;
-static block *content;
+static void *content;
 
-void *GlobalAlloc(uint32_t flags, size_t bytes)
-{
-    (void)flags;
-    block *memory = malloc(sizeof(block) + bytes);
-    if (memory) memory->size = bytes;
-    return memory;
-}
-
-void *GlobalLock(block *memory) { return memory ? memory->data : NULL; }
-int GlobalUnlock(block *memory) { (void)memory; return 0; }
-void *GlobalFree(block *memory) { free(memory); return NULL; }
+/* A handle is the memory itself, so locking it gives it back as it is. */
+void *GlobalAlloc(uint32_t flags, size_t bytes) { (void)flags; return malloc(bytes); }
+void *GlobalLock(void *memory) { return memory; }
+int GlobalUnlock(void *memory) { (void)memory; return 0; }
+void *GlobalFree(void *memory) { free(memory); return NULL; }
 
 uint32_t GetClipboardSequenceNumber(void) { return sequence; }
 
@@ -53,7 +45,7 @@ int EmptyClipboard(void)
     return 1;
 }
 
-void *SetClipboardData(uint32_t format, block *memory)
+void *SetClipboardData(uint32_t format, void *memory)
 {
     if (!open_now || !memory) return NULL;
     if (content != memory) free(content);

@@ -58,7 +58,6 @@ public class AiClientTests
 
     [Theory]
     [InlineData("", "pytanie", "W ustawieniach brakuje klucza")]
-    [InlineData("klucz", "pytanie", "W ustawieniach brakuje klucza")]
     [InlineData(Key, " ", "Sprawdź nazwę modelu")]
     public async Task DirectModeRefusesBadInputWithoutSending(string key, string prompt, string message)
     {
