@@ -140,13 +140,14 @@ public sealed class AiClient : IDisposable
             throw new AiClientException("Wpisz pytanie o długości do 32 000 znaków.");
         var turns = new List<ChatMessage>(history ?? []);
         var historyLength = turns.Sum(turn => turn.Content.Length) + prompt.Length;
-        // Removes the two oldest turns on each pass until at most 12 remain and the combined
-        // length, prompt included, is at most 32000. For example, 14 turns of 100 characters each
-        // take one pass and leave 12.
+        // Removes the two oldest turns (or the last one left) on each pass until at most 12 remain
+        // and the combined length, prompt included, is at most 32000. For example, 14 turns of 100
+        // characters each take one pass and leave 12.
         while (turns.Count > 0 && (turns.Count > 12 || historyLength > 32000))
         {
-            historyLength -= turns[0].Content.Length + turns[1].Content.Length;
-            turns.RemoveRange(0, 2);
+            var removed = Math.Min(2, turns.Count);
+            historyLength -= turns.Take(removed).Sum(turn => turn.Content.Length);
+            turns.RemoveRange(0, removed);
         }
         turns.Add(new("user", prompt));
         using var request = new HttpRequestMessage(HttpMethod.Post, _gateway)

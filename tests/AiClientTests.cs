@@ -88,6 +88,7 @@ public class AiClientTests
     [Theory]
     [InlineData(PromptMode.Code, "code", 16, 100, 12)]
     [InlineData(PromptMode.General, "general", 4, 10_000, 2)]
+    [InlineData(PromptMode.General, "general", 3, 28_000, 0)]
     public async Task RelayModeSendsModeAndTrimmedTurnsWithoutKey(PromptMode mode, string modeName, int count, int length, int kept)
     {
         var handler = new RecordingHandler(HttpStatusCode.OK, """{"text":"Odpowiedź"}""");
