@@ -54,7 +54,7 @@ public sealed class AiClient : IDisposable
         // The address comes from the assembly's own metadata, so a build without the
         // "BrilaVelGateway" entry runs in direct mode.
         var value = typeof(AiClient).Assembly
-            .GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>()
+            .GetCustomAttributes<AssemblyMetadataAttribute>()
             .FirstOrDefault(attribute => attribute.Key == "BrilaVelGateway")?.Value;
         return Uri.TryCreate(value, UriKind.Absolute, out var root) && root.Scheme == Uri.UriSchemeHttps
             ? new Uri(root, "/v1/chat")
